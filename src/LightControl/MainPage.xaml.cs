@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using GadgetBluetooth;
-using GadgetPhone;
 using TinyTransfer;
 
 namespace LightControl
