@@ -77,7 +77,7 @@ namespace Windows.Networking.Sockets
 
 namespace Windows.Storage.Streams
 {
-    public enum InputStreamOptions { None, Partial, ReadAhead }
+    public enum InputStreamOptions { None, Partial }
 
     public class DataWriter
     {
