@@ -83,9 +83,8 @@ namespace LightControl
             // slider moves take priority over the random pattern.
             if ((thisRed != oldRed) || (thisGreen != oldGreen) || (thisBlue != oldBlue))
             {
-                ControllerColor write1 = new ControllerColor((byte)thisRed, (byte)thisGreen, (byte)thisBlue);
-                byte[] a = messageController.FillColor(write1);
-                myBluetooth.SendBytes(a);
+                ControllerColor sliderColour = new ControllerColor((byte)thisRed, (byte)thisGreen, (byte)thisBlue);
+                myBluetooth.SendBytes(messageController.FillColor(sliderColour));
 
                 oldRed = thisRed; oldGreen = thisGreen; oldBlue = thisBlue;
             }
@@ -100,8 +99,7 @@ namespace LightControl
                         tickCount = 0;
                         // Set256Color takes its count from the array length, which here is
                         // panelSize (64), starting at position 0.
-                        byte[] a = messageController.Set256Color(0, messageController.RandomColours(255));
-                        myBluetooth.SendBytes(a);
+                        myBluetooth.SendBytes(messageController.Set256Color(0, messageController.RandomColours(255)));
                     }
                 }
             }
